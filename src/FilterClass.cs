@@ -469,7 +469,7 @@ namespace Picture_Improve_Filter_5
 
                 int imgstride = height * stride - ByteCount;
                 index = line * ByteCount;
-                if (index <= imgstride - 2)
+                if (index <= imgstride)
                 {
                     b = rgbValues[index + 0];
                     g = rgbValues[index + 1];
@@ -484,7 +484,7 @@ namespace Picture_Improve_Filter_5
                         index = (y + imgy) * stride + (x + imgx) * ByteCount;
                         // Neighbours above the image or past its end are skipped. The row-start
                         // comparison also skips neighbours left of column 0.
-                        if (index >= 0 && index >= (y + imgy) * stride && index <= imgstride - 2)
+                        if (index >= 0 && index >= (y + imgy) * stride && index <= imgstride)
                         {
                             newR = rgbValues[index + 2];
                             newG = rgbValues[index + 1];
