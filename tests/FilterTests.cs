@@ -22,7 +22,11 @@ namespace Picture_Improve_Filter_5
         }
         static Bitmap Gray(int width, int height, Func<int, int, int> value)
         {
-            return Draw(width, height, PixelFormat.Format24bppRgb, (x, y) => Color.FromArgb(value(x, y), value(x, y), value(x, y)));
+            return Draw(width, height, PixelFormat.Format24bppRgb, (x, y) =>
+            {
+                int v = value(x, y);
+                return Color.FromArgb(v, v, v);
+            });
         }
         static Bitmap Filter(Bitmap input, params string[] settings)
         {
@@ -40,7 +44,8 @@ namespace Picture_Improve_Filter_5
         }
         static double Spread(double[] values)
         {
-            return Math.Sqrt(values.Select(v => (v - values.Average()) * (v - values.Average())).Average());
+            double mean = values.Average();
+            return Math.Sqrt(values.Select(v => (v - mean) * (v - mean)).Average());
         }
 
         [Fact]
