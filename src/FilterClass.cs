@@ -304,9 +304,8 @@ namespace Picture_Improve_Filter_5
             int ByteCount = Depth / 8;
             for (int i = 0; i < value.Length; i++)
             {
-                // Each pixel adds its own gray level to its bin, not 1. Bins are therefore
-                // weighted by intensity, and level 0 contributes nothing.
-                hist[value[i]] += value[i];
+                // Each pixel adds 1 to the bin of its gray level.
+                hist[value[i]]++;
             }
             return hist;
         }
@@ -483,8 +482,9 @@ namespace Picture_Improve_Filter_5
                         int y = j / sharp - sharp / 2;
                         index = (y + imgy) * stride + (x + imgx) * ByteCount;
                         // Neighbours above the image or past its end are skipped. The row-start
-                        // comparison also skips neighbours left of column 0.
-                        if (index >= 0 && index >= (y + imgy) * stride && index <= imgstride)
+                        // and row-end comparisons also skip neighbours left of column 0 and right
+                        // of the last column.
+                        if (index >= 0 && index >= (y + imgy) * stride && index < (y + imgy + 1) * stride && index <= imgstride)
                         {
                             newR = rgbValues[index + 2];
                             newG = rgbValues[index + 1];
@@ -726,8 +726,10 @@ namespace Picture_Improve_Filter_5
 
 
             }
-            // If no pair of colours lies within tol, this array is empty and indexing it below
-            // throws IndexOutOfRangeException.
+            // If no pair of colours lies within tol, every colour is a group of its own and the
+            // first one is returned; an empty array gives Color.Empty.
+            if (MostUsedColorCount == 0)
+                return ColorArray.Length > 0 ? ColorArray[0] : Color.Empty;
             int[] MostUsedAt = new int[MostUsedColorCount];
             int AtCount = 0;
 
