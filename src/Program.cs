@@ -42,7 +42,17 @@ namespace Picture_Improve_Filter_5
                         return 1;
                 }
             }
-            using (Bitmap bmp = new Bitmap(args[0]))
+            Bitmap bmp = new Bitmap(args[0]);
+            // The filters read 24- and 32-bit pixels, so a paletted, 16- or 48-bit picture is
+            // copied into 32-bit ARGB first.
+            int depth = Image.GetPixelFormatSize(bmp.PixelFormat);
+            if (depth != 24 && depth != 32)
+            {
+                Bitmap opened = bmp;
+                bmp = new Bitmap(opened);
+                opened.Dispose();
+            }
+            using (bmp)
             {
                 ImageClass1 image = new ImageClass1();
                 image.setImage(bmp);

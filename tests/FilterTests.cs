@@ -81,6 +81,8 @@ namespace Picture_Improve_Filter_5
             double after = Values(output, new Rectangle(0, 0, 41, 5)).Average();
             Assert.True(Math.Abs(after - 128) < Math.Abs(before - 128) / 2);
             Assert.True(output.GetPixel(0, 0).G < output.GetPixel(40, 0).G);
+            // Each pixel counts once in the histogram, so the middle gray level lands on the mean.
+            Assert.InRange(output.GetPixel(20, 0).G, 124, 132);
         }
 
         [Fact]
@@ -126,6 +128,17 @@ namespace Picture_Improve_Filter_5
             Color[] colors = { Color.FromArgb(0, 0, 200), Color.FromArgb(200, 0, 0), Color.FromArgb(0, 0, 201), Color.FromArgb(201, 1, 0), Color.FromArgb(202, 0, 1) };
             Color most = new FilterClass().MostUsedColor(colors);
             Assert.True(FilterClass.ColorDistance(most, Color.FromArgb(200, 0, 0)) <= 5);
+            Assert.Equal(colors[0], new FilterClass().MostUsedColor(new[] { colors[0], colors[1] }));
+        }
+
+        [Fact]
+        public void PalettedPictureIsFilteredIn32Bit()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            string inPath = Path.Combine(dir, "in.gif"), outPath = Path.Combine(dir, "out.png");
+            Gray(3, 3, (x, y) => 0).Save(inPath, ImageFormat.Gif);
+            Assert.Equal(0, Program.Main(new[] { inPath, outPath, "bright=100" }));
+            Assert.Equal(Color.FromArgb(127, 127, 127), new Bitmap(outPath).GetPixel(1, 1));
         }
 
         [Fact]
