@@ -248,10 +248,10 @@ namespace Picture_Improve_Filter_5
             {
                 // The new gray level divided by the old one gives a scale factor for all three
                 // channels. This changes brightness while keeping the ratio between channels.
-                // Results are capped at 255.
+                // Results are capped at 255. A pixel of gray 0 has no ratio and keeps its values.
                 int temp = matchedCDF[grayData[i / ByteNumber]];
                 int graytemp = grayData[i / ByteNumber];
-                double szam = (double)((double)temp / (double)graytemp);
+                double szam = graytemp > 0 ? (double)((double)temp / (double)graytemp) : 1;
                 double kor = 0;
                 int neme = 0;
                 kor = rgbValues[i] * szam;

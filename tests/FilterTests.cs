@@ -75,7 +75,7 @@ namespace Picture_Improve_Filter_5
         [Fact]
         public void TonalMatchingMovesDarkPictureTowardMean()
         {
-            Bitmap input = Gray(41, 5, (x, y) => 20 + x);
+            Bitmap input = Gray(41, 5, (x, y) => x == 0 && y == 1 ? 1 : 20 + x);
             Bitmap output = Filter(input, "usegauss=true", "mean=128", "sigma=40");
             double before = Values(input, new Rectangle(0, 0, 41, 5)).Average();
             double after = Values(output, new Rectangle(0, 0, 41, 5)).Average();
@@ -83,6 +83,8 @@ namespace Picture_Improve_Filter_5
             Assert.True(output.GetPixel(0, 0).G < output.GetPixel(40, 0).G);
             // Each pixel counts once in the histogram, so the middle gray level lands on the mean.
             Assert.InRange(output.GetPixel(20, 0).G, 124, 132);
+            // Gray 1,1,1 weighs in at gray 0, which has no ratio to scale by: it stays dark.
+            Assert.True(output.GetPixel(0, 1).G < output.GetPixel(0, 0).G);
         }
 
         [Fact]
