@@ -129,7 +129,7 @@ namespace Picture_Improve_Filter_5
             int ByteCount = Depth / 8;
             // The factor is squared so contrast grows faster for larger settings. For cont = 40:
             // (100 + 20) / 100 = 1.2, squared to 1.44.
-            factor = (100.0 + (double)this.cont / 2.0) / 100.0;
+            factor = (100.0 + this.cont / 2.0) / 100.0;
             factor *= factor;
             // Each channel is stretched around mid-gray 0.5 and clamped. With factor 1.44, a byte
             // of 200 becomes ((200/255 − 0.5) · 1.44 + 0.5) · 255 ≈ 231.
@@ -188,7 +188,7 @@ namespace Picture_Improve_Filter_5
             int ByteCount = Depth / 8;
             // Maps bright in the range −200..200 onto a byte offset of −255..255. For example,
             // bright = 100 adds 127.5 to every channel before clamping.
-            bright = ((double)this.bright / 200) * 255;
+            bright = (this.bright / 200) * 255;
             for (int line = 0; line < this.rgbValues.Length - 2; line += ByteCount)
             {
 
@@ -251,22 +251,17 @@ namespace Picture_Improve_Filter_5
                 // Results are capped at 255. A pixel of gray 0 has no ratio and keeps its values.
                 int temp = matchedCDF[grayData[i / ByteNumber]];
                 int graytemp = grayData[i / ByteNumber];
-                double szam = graytemp > 0 ? (double)((double)temp / (double)graytemp) : 1;
-                double kor = 0;
-                int neme = 0;
-                kor = rgbValues[i] * szam;
-                neme = (int)kor;
+                double szam = graytemp > 0 ? (double)temp / graytemp : 1;
+                int neme = (int)(rgbValues[i] * szam);
                 if (neme > 255)
                     neme = 255;
                 rgbValues[i] = (byte)(neme);
 
-                kor = rgbValues[i + 1] * szam;
-                neme = (int)kor;
+                neme = (int)(rgbValues[i + 1] * szam);
                 if (neme > 255)
                     neme = 255;
                 rgbValues[i + 1] = (byte)(neme);
-                kor = rgbValues[i + 2] * szam;
-                neme = (int)kor;
+                neme = (int)(rgbValues[i + 2] * szam);
                 if (neme > 255)
                     neme = 255;
                 rgbValues[i + 2] = (byte)(neme);
@@ -293,15 +288,13 @@ namespace Picture_Improve_Filter_5
                 // Unnormalised Gaussian value scaled by 10000 and truncated to an int. At indx ==
                 // mean with sigma = 40 this gives 1/40 · 10000 = 250.
                 valeg = Math.Exp(-(varbe * varbe) / lag) / sigma;
-                double temp = valeg * 10000;
-                list[indx] = (int)temp;
+                list[indx] = (int)(valeg * 10000);
             }
             return list;
         }
         private int[] createHistogram(int[] value)  //Histogram készítése
         {
             int[] hist = new int[colorsCount];
-            int ByteCount = Depth / 8;
             for (int i = 0; i < value.Length; i++)
             {
                 // Each pixel adds 1 to the bin of its gray level.
@@ -330,13 +323,13 @@ namespace Picture_Improve_Filter_5
 
             if (0 != sum)
             {
-                cdfArray[0] = (Double)temp / (Double)sum;
+                cdfArray[0] = (Double)temp / sum;
             }
 
             for (int i = 1; i < size; i++)
             {
                 temp += aArray[i];
-                cdfArray[i] = (Double)temp / (Double)sum;
+                cdfArray[i] = (Double)temp / sum;
             }
             return cdfArray;
         }
@@ -486,10 +479,7 @@ namespace Picture_Improve_Filter_5
                         // of the last column.
                         if (index >= 0 && index >= (y + imgy) * stride && index < (y + imgy + 1) * stride && index <= imgstride)
                         {
-                            newR = rgbValues[index + 2];
-                            newG = rgbValues[index + 1];
-                            newB = rgbValues[index + 0];
-                            double gran = 0.299 * rgbValues[index + 2] + 0.587 * rgbValues[index + 1] + 0.114 * rgbValues[index + 0]; ;
+                            double gran = 0.299 * rgbValues[index + 2] + 0.587 * rgbValues[index + 1] + 0.114 * rgbValues[index + 0];
                             k = klistcenter + y * 7 + x;
                             // The centre term is always zero, so dividing by sharp² − 1 averages
                             // over the neighbours only. This needs sharp of at least 2.
@@ -597,9 +587,7 @@ namespace Picture_Improve_Filter_5
             int stride = width * ByteCount;
             int index = 0;
             int index2 = 0;
-            Color ccc = Color.Empty;
             Rectangle raj = new Rectangle(0, 0, width, height);
-            Rectangle r = new Rectangle(0, 0, kernelSize, kernelSize);
             int kSrad = kernelSize / 2;
             int imagesize = height * stride - ByteCount;
             int xa, xp, xx, xxa, xxb, ya, yk, xtarget, ytarget, xxtarget;
@@ -614,7 +602,6 @@ namespace Picture_Improve_Filter_5
                     double Pacumwax = 0, Pacumwag = 0, Pacumwab = 0;
                     if (index <= imagesize)
                     {
-                        r = (Rectangle)raj;
                         //Origo
                         xtarget = rgbValues[index + 2];
                         ytarget = rgbValues[index + 1];
@@ -630,7 +617,7 @@ namespace Picture_Improve_Filter_5
                                 xxa--;
                                 // Kernel cells that fall outside the image are ignored, so borders
                                 // average over fewer samples.
-                                if ((yk + xx >= r.Top) && (yk + xx < r.Bottom) && (xp + xxa >= r.Left) && (xp + xxa < r.Right))
+                                if ((yk + xx >= raj.Top) && (yk + xx < raj.Bottom) && (xp + xxa >= raj.Left) && (xp + xxa < raj.Right))
                                 {
                                     index2 = (yk + xx) * stride + (xp + xxa) * ByteCount;
                                     //ne számítsunk hanyagságból
@@ -676,13 +663,12 @@ namespace Picture_Improve_Filter_5
         /// </summary>
         public System.Drawing.Color MostUsedColor(System.Drawing.Color[] ColorArray)
         {
-            Color mostUsedColorN = Color.Empty;
             Color MostUsedColor = Color.Empty;
             Color Colorj = Color.Empty;
             Color Colori = Color.Empty;
-            Int32 ColorjCount = new Int32();
-            Int32 MostUsedColorCount = new Int32();
-            Int32 tol = new Int32();
+            int ColorjCount = 0;
+            int MostUsedColorCount = 0;
+            int tol = 0;
 
             if (noise == 3)
             {
@@ -748,8 +734,7 @@ namespace Picture_Improve_Filter_5
             }
             // The median by packed ARGB value is returned rather than an average.
             Array.Sort(MostUsedAt);
-            mostUsedColorN = Color.FromArgb(MostUsedAt[MostUsedAt.Length / 2]);
-            return mostUsedColorN;
+            return Color.FromArgb(MostUsedAt[MostUsedAt.Length / 2]);
         }
         public static int ColorDistance(System.Drawing.Color color1, System.Drawing.Color color2)
         {
