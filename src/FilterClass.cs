@@ -57,12 +57,12 @@ namespace Picture_Improve_Filter_5
                     // After noise reduction a light 3x3 sharpen with factor 0.80 restores some
                     // edge contrast. The user's sharp and faktor are saved and restored, so the
                     // optional sharpen that follows still uses the user's own settings.
-                    int shpence = this.sharp;
-                    double facipuci = this.faktor;
+                    int savedSharp = this.sharp;
+                    double savedFaktor = this.faktor;
                     this.sharp = 3; this.faktor = 0.80;
                     customSharpen(obj);
-                    this.sharp = shpence;
-                    this.faktor = facipuci;
+                    this.sharp = savedSharp;
+                    this.faktor = savedFaktor;
                 }
                 #endregion
                 if (this.sharp > 0)
