@@ -251,17 +251,17 @@ namespace Picture_Improve_Filter_5
                 // Results are capped at 255. A pixel of gray 0 has no ratio and keeps its values.
                 int temp = matchedCDF[grayData[i / ByteNumber]];
                 int graytemp = grayData[i / ByteNumber];
-                double szam = graytemp > 0 ? (double)temp / graytemp : 1;
-                int neme = (int)(rgbValues[i] * szam);
+                double ratio = graytemp > 0 ? (double)temp / graytemp : 1;
+                int neme = (int)(rgbValues[i] * ratio);
                 if (neme > 255)
                     neme = 255;
                 rgbValues[i] = (byte)(neme);
 
-                neme = (int)(rgbValues[i + 1] * szam);
+                neme = (int)(rgbValues[i + 1] * ratio);
                 if (neme > 255)
                     neme = 255;
                 rgbValues[i + 1] = (byte)(neme);
-                neme = (int)(rgbValues[i + 2] * szam);
+                neme = (int)(rgbValues[i + 2] * ratio);
                 if (neme > 255)
                     neme = 255;
                 rgbValues[i + 2] = (byte)(neme);
@@ -468,8 +468,8 @@ namespace Picture_Improve_Filter_5
                     r = rgbValues[index + 2];
                     gray = (int)(0.299 * rgbValues[index + 2] + 0.587 * rgbValues[index + 1] + 0.114 * rgbValues[index + 0]);
                     tar = 0;
-                    int sharpsamezae = sharp * sharp;
-                    for (j = 0; j < sharpsamezae; j++)
+                    int cellCount = sharp * sharp;
+                    for (j = 0; j < cellCount; j++)
                     {
                         int x = j % sharp - sharp / 2;
                         int y = j / sharp - sharp / 2;
@@ -479,30 +479,30 @@ namespace Picture_Improve_Filter_5
                         // of the last column.
                         if (index >= 0 && index >= (y + imgy) * stride && index < (y + imgy + 1) * stride && index <= imgstride)
                         {
-                            double gran = 0.299 * rgbValues[index + 2] + 0.587 * rgbValues[index + 1] + 0.114 * rgbValues[index + 0];
+                            double neighbourGray = 0.299 * rgbValues[index + 2] + 0.587 * rgbValues[index + 1] + 0.114 * rgbValues[index + 0];
                             k = klistcenter + y * 7 + x;
                             // The centre term is always zero, so dividing by sharp² − 1 averages
                             // over the neighbours only. This needs sharp of at least 2.
-                            tar += ((gray) - gran) * klist[k];
+                            tar += (gray - neighbourGray) * klist[k];
                         }
 
                     }
-                    tar /= sharpsamezae - 1;
+                    tar /= cellCount - 1;
                     // The difference is scaled by faktor and added to the gray value. For example,
                     // gray 100 with tar 10 and faktor 0.8 gives 108.
                     gtar = gray + tar * faktor;
                     index = imgy * stride + imgx * ByteCount;
-                    double zavaro = 0.0;
+                    double ratio = 0.0;
                     // Channels are scaled by the new-to-old gray ratio to keep hue. Black pixels,
                     // or a ratio that is not positive, keep their original values.
                     if (gray > 0)
-                        zavaro = gtar / gray;
+                        ratio = gtar / gray;
 
-                    if (zavaro > 0)
+                    if (ratio > 0)
                     {
-                        newR = (int)(r * zavaro);
-                        newG = (int)(g * zavaro);
-                        newB = (int)(b * zavaro);
+                        newR = (int)(r * ratio);
+                        newG = (int)(g * ratio);
+                        newB = (int)(b * ratio);
                     }
                     else
                     {
