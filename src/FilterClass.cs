@@ -459,9 +459,9 @@ namespace Picture_Improve_Filter_5
                 int imgx = line % width;
                 int imgy = line / width;
 
-                int imgstride = height * stride - ByteCount;
+                int lastPixel = height * stride - ByteCount;
                 index = line * ByteCount;
-                if (index <= imgstride)
+                if (index <= lastPixel)
                 {
                     b = rgbValues[index + 0];
                     g = rgbValues[index + 1];
@@ -477,7 +477,7 @@ namespace Picture_Improve_Filter_5
                         // Neighbours above the image or past its end are skipped. The row-start
                         // and row-end comparisons also skip neighbours left of column 0 and right
                         // of the last column.
-                        if (index >= 0 && index >= (y + imgy) * stride && index < (y + imgy + 1) * stride && index <= imgstride)
+                        if (index >= 0 && index >= (y + imgy) * stride && index < (y + imgy + 1) * stride && index <= lastPixel)
                         {
                             double neighbourGray = 0.299 * rgbValues[index + 2] + 0.587 * rgbValues[index + 1] + 0.114 * rgbValues[index + 0];
                             k = klistcenter + y * 7 + x;
@@ -589,7 +589,7 @@ namespace Picture_Improve_Filter_5
             int index2 = 0;
             Rectangle raj = new Rectangle(0, 0, width, height);
             int kSrad = kernelSize / 2;
-            int imagesize = height * stride - ByteCount;
+            int lastPixel = height * stride - ByteCount;
             int xa, xp, xx, xxa, xxb, ya, yk, xtarget, ytarget, xxtarget;
             for (int y = raj.Top; y < raj.Bottom; y++)
             {
@@ -600,7 +600,7 @@ namespace Picture_Improve_Filter_5
                     double vax = 0, vag = 0, vab = 0;
                     double x1t = 0, x2t = 0, x3t = 0;
                     double Pacumwax = 0, Pacumwag = 0, Pacumwab = 0;
-                    if (index <= imagesize)
+                    if (index <= lastPixel)
                     {
                         //Origo
                         xtarget = rgbValues[index + 2];
@@ -621,7 +621,7 @@ namespace Picture_Improve_Filter_5
                                 {
                                     index2 = (yk + xx) * stride + (xp + xxa) * ByteCount;
                                     //ne számítsunk hanyagságból
-                                    if (index2 <= imagesize)
+                                    if (index2 <= lastPixel)
                                     {
                                         xa = rgbValues[index2 + 2];
                                         ya = rgbValues[index2 + 1];
