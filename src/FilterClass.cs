@@ -666,7 +666,7 @@ namespace Picture_Improve_Filter_5
             Color MostUsedColor = Color.Empty;
             Color Colorj = Color.Empty;
             Color Colori = Color.Empty;
-            int ColorjCount = 0;
+            int ColoriCount = 0;
             int MostUsedColorCount = 0;
             int tol = 0;
 
@@ -690,21 +690,21 @@ namespace Picture_Improve_Filter_5
             { tol = 5; }
             for (int i = 0; i < ColorArray.Length; i++)
             {
-                ColorjCount = 0;
-                Colorj = ColorArray[i];
+                ColoriCount = 0;
+                Colori = ColorArray[i];
 
                 // Only later entries are counted, so the same group can score differently
                 // depending on which member it is seen from.
                 for (int j = i + 1; j < ColorArray.Length; j++)
                 {
-                    Colori = ColorArray[j];
-                    if (ColorDistance(Colorj, Colori) <= tol)
+                    Colorj = ColorArray[j];
+                    if (ColorDistance(Colori, Colorj) <= tol)
                     {
-                        ColorjCount++;
-                        if (ColorjCount > MostUsedColorCount)
+                        ColoriCount++;
+                        if (ColoriCount > MostUsedColorCount)
                         {
-                            MostUsedColorCount = ColorjCount;
-                            MostUsedColor = Colorj;
+                            MostUsedColorCount = ColoriCount;
+                            MostUsedColor = Colori;
                         }
                     }
                 }
