@@ -276,19 +276,19 @@ namespace Picture_Improve_Filter_5
 
         private int[] createGaussHistogram(int mean, int sigma) //Guassihangos histogram készítésének függvénye
         {
-            double varbe, valeg;
+            double distance, density;
             int indx;
-            double lag;
+            double twiceVariance;
             int[] list = new int[colorsCount];
-            lag = 2 * sigma * sigma;
+            twiceVariance = 2 * sigma * sigma;
             for (indx = 0; indx < colorsCount; indx++)
             {
 
-                varbe = mean - indx;
+                distance = mean - indx;
                 // Unnormalised Gaussian value scaled by 10000 and truncated to an int. At indx ==
                 // mean with sigma = 40 this gives 1/40 · 10000 = 250.
-                valeg = Math.Exp(-(varbe * varbe) / lag) / sigma;
-                list[indx] = (int)(valeg * 10000);
+                density = Math.Exp(-(distance * distance) / twiceVariance) / sigma;
+                list[indx] = (int)(density * 10000);
             }
             return list;
         }
